@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CoSA
+{
+    public partial class App : Application
+    {
+    }
+}
