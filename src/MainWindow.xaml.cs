@@ -284,8 +284,8 @@ namespace CoSA
                         Envi.Env.Out,
                         Envi.Env.MaxBit,
                         Envi.Env.Abs,
-                        Envi.Env.Trig,
                         Envi.Env.TrigC,
+                        Envi.Env.Trig,
                         Envi.Env.Hrs,
                         Envi.Env.MinBit,
                         Envi.Env.BrakePot
