@@ -47,6 +47,17 @@ public class PlottingTests
         Assert.Equal(5401 / 2000.0, plot.RealLP.Points[299].Y, 6);
     }
 
+    [Fact]
+    public void SamplesBeforeZeroOrAboveRangeDrawNoTraceYet()
+    {
+        Sample(512, "000");
+        Assert.Empty(plot.OutLine.Points);
+        Sample(0, "000");
+        Sample(1023, "000");
+        Sample(1100, "000");
+        Assert.Equal((100, 100.0), (plot.AbsLine.Points.Last().X, plot.AbsLine.Points.Last().Y));
+    }
+
     [Theory]
     [InlineData("100", 70, 255, 0)]   // MinBit: red
     [InlineData("010", 70, 0, 128)]   // MaxBit: green

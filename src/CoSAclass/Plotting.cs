@@ -511,8 +511,8 @@ namespace CoSAclass {
     //Grafica
     public void UpdatePlots(int[] Xpos, int Sp1, int sp2, int sp3, int sp4, int Yzero, int Out, bool MaxBit, int Abs, int TrigC, int Trig, int Hrs, bool MinBit, int BrakePot) {
       // Integer step on the 0..100 trigger axis, truncated: Abs 512 gives 512*100/1023 = 50. Abs
-      // above 1023 gives a step past 100, which UpdateGraph ignores but the drawing loop below
-      // would index beyond the list.
+      // above 1023 gives a step past 100, which UpdateGraph ignores and the drawing loop stops at
+      // the end of the list.
       int absStep = Abs * 100 / 1023;
       // Out is scaled by 1025 while the other inputs use 1023, so an Out of 1023 shows as about
       // 99.8 percent, not 100.
@@ -527,10 +527,9 @@ namespace CoSAclass {
       OutLine.Points.Clear();
       AbsLine.Points.Clear();
       InTrigC.Points.Clear();
-      // Draws only slots 0..absStep, so each trace ends at the current trigger position. If the
-      // first sample arrives with absStep above 0 before any sample at 0, the lists are still
-      // empty and indexing them throws.
-      for (int i = 0; i <= absStep; i++) {
+      // Draws only slots 0..absStep, so each trace ends at the current trigger position. Until a
+      // sample at 0 fills the lists they are empty, and nothing is drawn.
+      for (int i = 0; i <= absStep && i < PlotOut.Count; i++) {
         // Negative values are the -2.5 "not yet visited" filler, so skipping them leaves gaps
         // instead of a dip below the axis.
         if (PlotOut[i] >= 0) {
@@ -590,8 +589,8 @@ namespace CoSAclass {
       double targetRef = ((X1P * SpLine1) + ((X2P - X1P) * SpLine2) + ((X3P - X2P) * SpLine3) + ((100 - X3P) * SpLine4)) / (100.0);
       for (int i = 0; i <= 100; i++) {
         // Rescales the running sum so it starts at Yzero and ends at targetRef. If every slope is
-        // 0, maxR equals minR and the division gives NaN points.
-        double curvePRef = Yzero + (curvePData[i] - minR) * (targetRef - Yzero) / (maxR - minR);
+        // 0, maxR equals minR and the curve stays flat at Yzero.
+        double curvePRef = maxR == minR ? Yzero : Yzero + (curvePData[i] - minR) * (targetRef - Yzero) / (maxR - minR);
         points.Add(new DataPoint(i, curvePRef));
       }
       return points;
