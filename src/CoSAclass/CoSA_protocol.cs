@@ -158,7 +158,7 @@ namespace CoSAclass
 
                     //* CoSA - r.0-999999999
 
-                    if (Tmp.Length >= 2)
+                    if (Tmp.Length >= 3)
                     {
                         // Only a leading '0' or '1' sets Extended. Any other character leaves the
                         // previous value.
