@@ -144,6 +144,7 @@ namespace CoSA
             TxtTrackingHex.Text = $"0x{TrackingValue:X8}";
             TxtTrackingDec.Text = TrackingValue.ToString("D10");
             TrackingString = TxtTrackingDec.Text;
+            TxtCounter.Text = (piece + 1).ToString();  // the next generate takes the next piece
 
             // The tracking value is already shown; only the saving of the counter depends on a
             // selected file.
