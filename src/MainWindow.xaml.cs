@@ -100,7 +100,7 @@ namespace CoSA
             {
                 while (!_cts.Token.IsCancellationRequested)
                 {
-                    byte[] a = queue.Take(); // blocking consumer
+                    if (!queue.TryTake(out byte[] a, Timeout.Infinite)) continue; // blocking consumer; a flushed queue moves on to the new one
                     string input = Encoding.ASCII.GetString(a);
 
                     for (int i = 0; i < input.Length; i++)
