@@ -130,7 +130,8 @@ namespace CoSA
                     case 1: Global.GlobalCOM.DiscardInBuffer();  //Generic Answer from SWMini after parameter write.  .set
                         return;
                     case 2:
-                        File.WriteAllText(DumpFolderAndName, frame.Substring(4));  //Data must start from bit 4 (according protocol desing) 
+                        try { File.WriteAllText(DumpFolderAndName, frame.Substring(4)); }  //Data must start from bit 4 (according protocol desing) 
+                        catch (Exception ex) { Dispatcher.BeginInvoke((Action)(() => MessageBox.Show("Dump not saved: " + ex.Message, "CoSA", MessageBoxButton.OK, MessageBoxImage.Error))); }
                         break;
                     case 3:
                         Dispatcher.BeginInvoke((Action)(() => { UpdateCfg(); }));  //After configuration refresh set register 1 to read data flow rate 
