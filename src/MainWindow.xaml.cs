@@ -350,7 +350,6 @@ namespace CoSA
                             return;
                         }
                     }
-                }             
                     ConnBtn.Content = "Disconnect";
                     CBX_COMPort.IsEnabled = false;
                     CB_Baud.IsEnabled = false;
@@ -359,6 +358,7 @@ namespace CoSA
                     BTN_FW.IsEnabled = true;
                     BTN_Upload.IsEnabled = true;
                     TabCnt.IsEnabled = true;
+                }
             }
             else
             {
