@@ -480,12 +480,13 @@ namespace CoSA
                         cmd += "0010;";
                         break;
                 }
-                if (Int16.Parse(TB_InitForce.Text) > 75)
+                if (!int.TryParse(TB_InitForce.Text, out int initForce)) initForce = Envi.Env.InitialForce;  //Empty or unreadable box keeps the current value
+                if (initForce > 75)
                     Envi.Env.InitialForce = 75;
-                else if (Int16.Parse(TB_InitForce.Text) < 30)
+                else if (initForce < 30)
                     Envi.Env.InitialForce = 30;
                 else 
-                    Envi.Env.InitialForce = Int16.Parse(TB_InitForce.Text);
+                    Envi.Env.InitialForce = initForce;
 
                 cmd += Envi.Env.InitialForce.ToString("D4") +";"+"\r\n"; 
                 Global.GlobalCOM.Write(cmd);
