@@ -522,11 +522,13 @@ namespace CoSA
             Global.GlobalCOM.ReadExisting();
             Global.GlobalCOM.DiscardInBuffer();
 
+            Envi.Env.Verified = false;
             Global.GlobalCOM.Write("HELP\r\n");
-            int timeout = 5000000;
+            int timeout = 100;  //Wait up to about 1 s for the reply
             for (int i = 0; i < timeout; i++)
             {
                 if (Envi.Env.Verified) break;
+                Thread.Sleep(10);
             }
             if (Envi.Env.Verified == false)
             {
