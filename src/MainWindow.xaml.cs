@@ -653,7 +653,7 @@ namespace CoSA
             {
                 if (e.Data != null)
                 {
-                    fullOutput.AppendLine(e.Data);
+                    lock (fullOutput) fullOutput.AppendLine(e.Data);
 
                     Dispatcher.Invoke(() =>
                     {
@@ -677,7 +677,7 @@ namespace CoSA
             {
                 if (e.Data != null)
                 {
-                    fullOutput.AppendLine(e.Data);
+                    lock (fullOutput) fullOutput.AppendLine(e.Data);
 
                     Dispatcher.Invoke(() =>
                     {
@@ -710,6 +710,7 @@ namespace CoSA
             // Process exit handler
             proc.Exited += (s, e) =>
             {
+                proc.WaitForExit();  //Lets the output handlers receive the last lines
                 Dispatcher.Invoke(() =>
                 {
                     var outputText = fullOutput.ToString();
@@ -733,6 +734,7 @@ namespace CoSA
                     }
 
                 });
+                proc.Dispose();
             };
 
             proc.Start();
