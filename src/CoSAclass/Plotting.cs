@@ -161,7 +161,7 @@ namespace CoSAclass {
 
 
     public void CreateModelLine() {
-      LinearAxis yAxis1 = new() {
+      LinearAxis xAxis = new() {
         Position = AxisPosition.Bottom,
         Minimum = 0,
         Maximum = 100,
@@ -178,7 +178,7 @@ namespace CoSAclass {
         AxislineColor = OxyColor.FromRgb(200, 200, 200)
       };
 
-      LinearAxis yAxis2 = new() {
+      LinearAxis yAxis = new() {
         Position = AxisPosition.Left,
         Minimum = 0,
         Maximum = 100,
@@ -196,8 +196,8 @@ namespace CoSAclass {
       };
 
       model.Annotations.Add(brakeArea);
-      model.Axes.Add(yAxis1);
-      model.Axes.Add(yAxis2);
+      model.Axes.Add(xAxis);
+      model.Axes.Add(yAxis);
       model.Series.Add(AbsLine);
       model.Series.Add(OutLine);
       model.Series.Add(InTrigC);
@@ -205,7 +205,7 @@ namespace CoSAclass {
     }
 
     public void CreateModelTime() {
-      LinearAxis yAxis1 = new() {
+      LinearAxis xAxis = new() {
         Position = AxisPosition.Bottom,
         IsPanEnabled = false,
         IsZoomEnabled = false,
@@ -222,7 +222,7 @@ namespace CoSAclass {
         AxislineColor = OxyColor.FromRgb(200, 200, 200)
       };
 
-      LinearAxis yAxis2 = new() {
+      LinearAxis yAxis = new() {
         Position = AxisPosition.Left,
         Minimum = 0,
         Maximum = 105,
@@ -239,15 +239,15 @@ namespace CoSAclass {
         AxislineColor = OxyColor.FromRgb(200, 200, 200)
       };
 
-      modelTime.Axes.Add(yAxis1);
-      modelTime.Axes.Add(yAxis2);
+      modelTime.Axes.Add(xAxis);
+      modelTime.Axes.Add(yAxis);
       modelTime.Series.Add(RealTLine);
       modelTime.Series.Add(RealBLine);
       modelTime.Series.Add(DragLine);
     }
 
     public void CreateModelInternal() {
-      LinearAxis yAxis1 = new() {
+      LinearAxis xAxis = new() {
         Position = AxisPosition.Bottom,
         IsPanEnabled = false,
         IsZoomEnabled = false,
@@ -264,7 +264,7 @@ namespace CoSAclass {
         AxislineColor = OxyColor.FromRgb(200, 200, 200)
       };
 
-      LinearAxis yAxis2 = new() {
+      LinearAxis yAxis = new() {
         Position = AxisPosition.Left,
         Minimum = -2,
         Maximum = 1030,
@@ -281,8 +281,8 @@ namespace CoSAclass {
         AxislineColor = OxyColor.FromRgb(200, 200, 200)
       };
 
-      modelInternal.Axes.Add(yAxis1);
-      modelInternal.Axes.Add(yAxis2);
+      modelInternal.Axes.Add(xAxis);
+      modelInternal.Axes.Add(yAxis);
       modelInternal.Series.Add(RealTLInt);
       modelInternal.Series.Add(RealTrg);
       modelInternal.Series.Add(RealTrgC);
