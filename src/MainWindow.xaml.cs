@@ -68,8 +68,6 @@ namespace CoSA
             Envi.Env.Extended = false;
             Envi.Env.ViewBootloader = false;
 
-            string ver = System.Reflection.Assembly.GetExecutingAssembly()
-                             .GetCustomAttribute<System.Reflection.AssemblyFileVersionAttribute>()?.Version;
             TabCnt.IsEnabled = false;
             GRP_Prod.Visibility = Visibility.Collapsed;
 
@@ -243,7 +241,6 @@ namespace CoSA
 
         private void RefreshOxy(string BufferForTB)
         {
-            int bRef = 0;
             try
             {
                 Box1.AbsPos = Envi.Env.Abs.ToString();
@@ -251,9 +248,9 @@ namespace CoSA
                 Box1.TriClamp = Envi.Env.TrigC.ToString();
                 Box1.Out = Envi.Env.Out.ToString();
                 Box1.OutLP = Envi.Env.Hrs.ToString();
-                if ((Envi.Env.BrakePot) < BRAKE_H) { bRef = 732 + Envi.Env.BrakePot * 3; Box1.BRkVal = (bRef).ToString(); bRef = 0; }
+                if ((Envi.Env.BrakePot) < BRAKE_H) { Box1.BRkVal = (732 + Envi.Env.BrakePot * 3).ToString(); }
                 else
-                    if ((Envi.Env.BrakePot) > BRAKE_L) { bRef = ((Envi.Env.BrakePot) - 100) * 10; Box1.BRkVal = (bRef).ToString(); }
+                    if ((Envi.Env.BrakePot) > BRAKE_L) { Box1.BRkVal = ((Envi.Env.BrakePot - 100) * 10).ToString(); }
                 else
                     {
                     Box1.BRkVal = "1023";
@@ -270,7 +267,6 @@ namespace CoSA
                         outTbox.CaretIndex = outTbox.Text.Length;
                         outTbox.ScrollToEnd();
                     }
-                    BufferForTB = "";
                 }
 
                 if (EnablePause == false)
@@ -435,7 +431,6 @@ namespace CoSA
 
         private void BTN_write_click(object sender, RoutedEventArgs e)
         {
-            int index;
             string cmd;
             if (Global.GlobalCOM.IsOpen == true)
 
@@ -461,8 +456,7 @@ namespace CoSA
                                 + strVal + Envi.Env.CurveMap.ToString("D4") + ";" + Envi.Env.SpLine1.ToString("D4") + ";"
                                 + Envi.Env.SpLine2.ToString("D4") + ";" + Envi.Env.SpLine3.ToString("D4") + ";" + Envi.Env.SpLine4.ToString("D4") + ";"
                                 + Envi.Env.DispMode.ToString("D4") + ";";
-                index = CB_Resp.SelectedIndex;
-                switch (index)
+                switch (CB_Resp.SelectedIndex)
                 {
                     case 0:
                         cmd += "0100;";

@@ -213,10 +213,10 @@ namespace CoSAclass
         {
             // calculates using spline 1 spline 2 spline 3 spline 4 
 
-            return (float)((Env.SpLine1 * ((float)Env.Xpos[1] / 10) +
+            return (Env.SpLine1 * ((float)Env.Xpos[1] / 10) +
                     Env.SpLine2 * ((float)(Env.Xpos[2] - Env.Xpos[1]) / 10) +
                     Env.SpLine3 * ((float)(Env.Xpos[3] - Env.Xpos[2]) / 10) +
-                    Env.SpLine4 * (100f - (float)Env.Xpos[3] / 10)) / 100);
+                    Env.SpLine4 * (100f - (float)Env.Xpos[3] / 10)) / 100;
         }
 
         // Function to build the tracking code (SN)
