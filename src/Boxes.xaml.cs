@@ -68,7 +68,7 @@ namespace CoSA
             set { TB_out.Text = value; }
         }
 
-        public string BRkVal
+        public string BrakeVal
         {
             get { return TB_Brake.Text; }
             set { TB_Brake.Text = value; }

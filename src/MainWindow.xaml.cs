@@ -87,7 +87,7 @@ namespace CoSA
             this.Closed += ReleaseAll;
             StartGraphicsUpdateTask();
             Box1.Sense = (Envi.Env.SensPot + Envi.Env.InitialForce).ToString();
-            Box1.BRkVal = "0";
+            Box1.BrakeVal = "0";
         }
 
         private void StartGraphicsUpdateTask()
@@ -248,12 +248,12 @@ namespace CoSA
                 Box1.TriClamp = Envi.Env.TrigC.ToString();
                 Box1.Out = Envi.Env.Out.ToString();
                 Box1.OutLP = Envi.Env.Hrs.ToString();
-                if ((Envi.Env.BrakePot) < BRAKE_H) { Box1.BRkVal = (732 + Envi.Env.BrakePot * 3).ToString(); }
+                if ((Envi.Env.BrakePot) < BRAKE_H) { Box1.BrakeVal = (732 + Envi.Env.BrakePot * 3).ToString(); }
                 else
-                    if ((Envi.Env.BrakePot) > BRAKE_L) { Box1.BRkVal = ((Envi.Env.BrakePot - 100) * 10).ToString(); }
+                    if ((Envi.Env.BrakePot) > BRAKE_L) { Box1.BrakeVal = ((Envi.Env.BrakePot - 100) * 10).ToString(); }
                 else
                     {
-                    Box1.BRkVal = "1023";
+                    Box1.BrakeVal = "1023";
                 }
                 Box1.Brake = Envi.Env.BrakePot.ToString();
                 Box1.Sense = (Envi.Env.SensPot + Envi.Env.InitialForce).ToString();
@@ -541,8 +541,8 @@ namespace CoSA
                     filecontent = myStreamReader.ReadToEnd();
                     myStreamReader.Close();
                     ENG_Cripto myenc = new ENG_Cripto();
-                    byte[] key =  myenc.KeyFromBase64(filecontent);
-                    var decodedStr = myenc.DecryptStringFromBytes_Aes(key, myenc.AesKeyFromString("HexFirmware"), myenc.secretkey);
+                    byte[] encrypted = myenc.KeyFromBase64(filecontent);
+                    var decodedStr = myenc.DecryptStringFromBytes_Aes(encrypted, myenc.AesKeyFromString("HexFirmware"), myenc.secretkey);
                     string folderPath = @"C:\Temp";
                     if (!Directory.Exists(folderPath))
                     {
@@ -657,8 +657,8 @@ namespace CoSA
                         }
                         else
                         {
-                            string sty = new string('*', ++starCount);
-                            context.AppendText((sty + Environment.NewLine));
+                            string stars = new string('*', ++starCount);
+                            context.AppendText((stars + Environment.NewLine));
                             if (starCount > 50) starCount = 0;
                         }
                         context.ScrollToEnd();
@@ -692,8 +692,8 @@ namespace CoSA
                         }
                         else
                         {
-                            string sty = new string('*', ++starCount);
-                            context.AppendText((sty + Environment.NewLine));
+                            string stars = new string('*', ++starCount);
+                            context.AppendText((stars + Environment.NewLine));
                             if (starCount > 50) starCount = 0;
                         }
                         context.ScrollToEnd();
